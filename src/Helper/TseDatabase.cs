@@ -1,0 +1,158 @@
+using System.Collections.Generic;
+using System.Linq;
+using GardaRio.TSE;
+using System.Threading;
+using System;
+using System.Collections;
+
+namespace GardaRio.Helper
+{
+    public static class TseDatabase
+    {
+        private static readonly Dictionary<string, TseDevice> Tses = new Dictionary<string, TseDevice>();
+        private static readonly Dictionary<string, TseDevice> MointPoints = new Dictionary<string, TseDevice>();
+
+        public static void AddTse(string serialNumber, TseDevice tse, string mountpoint)
+        {
+            Tses.Add(serialNumber, tse);
+            MointPoints.Add(mountpoint, tse);
+        }
+
+        public static TseDevice GetTse(string serialNumber)
+        {
+            return Tses[serialNumber];
+        }
+
+        public static TseDevice GetTseByMountPoint(string mountPoint)
+        {
+            return MointPoints[mountPoint];
+        }
+
+        public static void RemoveTseByMountPoint(string mountPoint)
+        {
+            TseDevice tse = MointPoints[mountPoint];
+            if (tse == null) return;
+            foreach (KeyValuePair<string, TseDevice> entry in Tses)
+            {
+                if (entry.Key == tse.SerialNumber)
+                {
+                    string snr = tse.SerialNumber;
+                    tse.CleanUp();
+                    Tses.Remove(snr);
+                    MointPoints.Remove(mountPoint);
+                    return;
+                }
+            }
+        }
+
+        private static string getMountPointByTse(TseDevice tse)
+        {
+            string mountPoint = null;
+            foreach (KeyValuePair<string, TseDevice> entry in MointPoints)
+            {
+                if (tse == entry.Value)
+                {
+                    return entry.Key;
+                }
+            }
+
+            return mountPoint;
+        }
+
+        public static void PrintTseList()
+        {
+            if (Tses.Count() == 0)
+            {
+                Program.PrintLine(
+                    "TSE List\t"
+                    + "MOUNT POINT:\t"
+                    + "TSE SERIAL NUMBER\n"
+                    + "\n\t\tno TSE connected!\n");
+            }
+            else
+            {
+                Program.PrintLine(
+                    "TSE List\t"
+                    + "MOUNT POINT:\t"
+                    + "TSE SERIAL NUMBER\n");
+                foreach (KeyValuePair<string, TseDevice> entry in Tses)
+                {
+                    string tsenum = entry.Key;
+
+                    string mp = getMountPointByTse(entry.Value);
+                    Program.PrintLine("\t\t"
+                        + mp
+                        + "\t\t"
+                        + tsenum);
+                }
+            }
+        }
+
+        public static int Length()
+        {
+            return Tses.Count();
+        }
+
+        /// <summary>
+        /// Get the list of all TSE keys (= TSE Serial numbers)
+        /// </summary>
+        /// <returns></returns>
+        public static List<string> GetAllTseKeys()
+        {
+            return Tses.Keys.ToList();
+        }
+
+        public static List<TseDevice> GetAllTseValues()
+        {
+            return Tses.Values.ToList();
+        }
+
+        public static bool ContainsTse(string key)
+        {
+            return Tses.ContainsKey(key);
+        }
+
+        
+    }
+
+    public static class ClientDatabase
+    {
+        private static readonly Semaphore clientTarPit = new Semaphore(0, 1);
+        private static readonly Hashtable clientList = new Hashtable();
+        private static DateTime start = DateTime.UtcNow;
+        private static bool bWarned = false;
+
+        public static void TrackClient(string ipNumber)
+        {
+            var t = DateTime.UtcNow - start;
+            try
+            {
+                if (t.TotalMinutes > 10)
+                {
+                    start = DateTime.UtcNow;
+                    clientList.Clear();
+                    clientTarPit.Release();
+                    Program.Print(".");
+                    bWarned = false;
+                }
+                
+                clientList.Add(ipNumber, "");
+                Program.WriteLine("IP "+ipNumber+" detected");
+            }
+            catch
+            {
+                // IP already existing
+            }
+            
+            if (clientList.Count > 3*TseDatabase.Length())
+            {
+                if (!bWarned)
+                {
+                    bWarned = true;
+                    Program.PrintLine("Warning: Too many POS-Clients connected! (supported "+3*TseDatabase.Length()+")");
+                }
+                clientTarPit.WaitOne(750);
+            }
+        }
+    }
+}

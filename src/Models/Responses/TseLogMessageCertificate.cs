@@ -1,0 +1,7 @@
+namespace GardaRio.Models.Responses
+{
+    public class TseLogMessageCertificate
+    {
+        public string LogMessageCertificate { get; set; }
+    }
+}
