@@ -120,6 +120,7 @@ namespace GardaRio.Tests
             Assert.True(Program.ScanMountPoints(new List<string> { _tse, noTse }));
             Assert.False(TseDatabase.ContainsTse("54534532"));
             Assert.False(Program.ScanMountPoints(new List<string> { _tse, noTse }));
+            TseDatabase.RemoveTseByMountPoint(noTse);
         }
 
         [Fact]
@@ -170,6 +171,9 @@ namespace GardaRio.Tests
             Assert.Equal(1024, blocks.Length);
             Assert.Equal(data, blocks[..5]);
             Assert.All(blocks[5..], b => Assert.Equal(0, b));
+
+            var tooMany = await Get(session + "readWormStore?offset=0&numblocks=36028797018963968"); // 2^55 * 512 overflows
+            Assert.Equal(HttpStatusCode.InternalServerError, tooMany.Status);
         }
 
         [Fact]

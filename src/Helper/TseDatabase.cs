@@ -30,7 +30,7 @@ namespace GardaRio.Helper
 
         public static void RemoveTseByMountPoint(string mountPoint)
         {
-            TseDevice tse = MointPoints[mountPoint];
+            MointPoints.TryGetValue(mountPoint, out TseDevice tse);
             if (tse == null) return;
             foreach (KeyValuePair<string, TseDevice> entry in Tses)
             {
@@ -117,31 +117,34 @@ namespace GardaRio.Helper
 
     public static class ClientDatabase
     {
-        private static readonly Semaphore clientTarPit = new Semaphore(0, 1);
+        private static readonly SemaphoreSlim clientTarPit = new SemaphoreSlim(0, 1);
         private static readonly Hashtable clientList = new Hashtable();
         private static DateTime start = DateTime.UtcNow;
         private static bool bWarned = false;
 
         public static void TrackClient(string ipNumber)
         {
-            var t = DateTime.UtcNow - start;
-            try
+            lock (clientList)
             {
-                if (t.TotalMinutes > 10)
+                var t = DateTime.UtcNow - start;
+                try
                 {
-                    start = DateTime.UtcNow;
-                    clientList.Clear();
-                    clientTarPit.Release();
-                    Program.Print(".");
-                    bWarned = false;
-                }
+                    if (t.TotalMinutes > 10)
+                    {
+                        start = DateTime.UtcNow;
+                        clientList.Clear();
+                        if (clientTarPit.CurrentCount == 0) clientTarPit.Release();
+                        Program.Print(".");
+                        bWarned = false;
+                    }
                 
-                clientList.Add(ipNumber, "");
-                Program.WriteLine("IP "+ipNumber+" detected");
-            }
-            catch
-            {
-                // IP already existing
+                    clientList.Add(ipNumber, "");
+                    Program.WriteLine("IP "+ipNumber+" detected");
+                }
+                catch
+                {
+                    // IP already existing
+                }
             }
             
             if (clientList.Count > 3*TseDatabase.Length())
@@ -151,7 +154,7 @@ namespace GardaRio.Helper
                     bWarned = true;
                     Program.PrintLine("Warning: Too many POS-Clients connected! (supported "+3*TseDatabase.Length()+")");
                 }
-                clientTarPit.WaitOne(750);
+                clientTarPit.Wait(750);
             }
         }
     }

@@ -28,13 +28,13 @@ namespace GardaRio.Rest.Routes
                 if (!CheckPreconditions(context, out tse))
                     return context;
 
-                tse.stopTimer();
                 var request = JObject.Parse(context.Request.Payload);
                 var data = new byte[512];
                 var length = 512;
 
                 var inputData = Convert.FromBase64String(request["data"].Value<string>());
                 Program.Write(PrintArray(inputData, inputData.Length));
+                tse.stopTimer();
                 try
                 {
                     var retVal = RawAccess.sendCommandWithLength(tse.GetPointer(), inputData, inputData.Length, data,
@@ -84,9 +84,8 @@ namespace GardaRio.Rest.Routes
                 if (!CheckPreconditions(context, out tse))
                     return context;
 
-                tse.stopTimer();
                 var request = JObject.Parse(context.Request.Payload);
-
+                tse.stopTimer();
 
                 try
                 {
@@ -158,7 +157,7 @@ namespace GardaRio.Rest.Routes
                     {
                         Program.Write("\nerror " + retVal + "\n");
                         context.Response.StatusCode = Grapevine.Shared.HttpStatusCode.InternalServerError;
-                        context.Response.SendResponse("{ error : " + retVal + " }");
+                        context.Response.SendResponse("{ \"error\" : " + retVal + " }");
                         return context;
                     }
 
@@ -210,14 +209,14 @@ namespace GardaRio.Rest.Routes
                     var offset = UInt64.Parse(offsetStr);
                     var numblocksStr = context.Request.QueryString["numblocks"];
                     var numblocks = UInt64.Parse(numblocksStr);
-                    var data = new byte[numblocks * 512];
+                    var data = new byte[checked(numblocks * 512)];
 
                     var retVal = RawAccess.readWormStore(tse.GetPointer(), data, offset, numblocks);
                     if (retVal != 0)
                     {
                         Program.Write("\nerror " + retVal + "\n");
                         context.Response.StatusCode = Grapevine.Shared.HttpStatusCode.InternalServerError;
-                        context.Response.SendResponse("{ error : " + retVal + " }");
+                        context.Response.SendResponse("{ \"error\" : " + retVal + " }");
                         return context;
                     }
 
