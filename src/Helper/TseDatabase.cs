@@ -10,12 +10,12 @@ namespace GardaRio.Helper
     public static class TseDatabase
     {
         private static readonly Dictionary<string, TseDevice> Tses = new Dictionary<string, TseDevice>();
-        private static readonly Dictionary<string, TseDevice> MointPoints = new Dictionary<string, TseDevice>();
+        private static readonly Dictionary<string, TseDevice> MountPoints = new Dictionary<string, TseDevice>();
 
         public static void AddTse(string serialNumber, TseDevice tse, string mountpoint)
         {
             Tses.Add(serialNumber, tse);
-            MointPoints.Add(mountpoint, tse);
+            MountPoints.Add(mountpoint, tse);
         }
 
         public static TseDevice GetTse(string serialNumber)
@@ -25,12 +25,12 @@ namespace GardaRio.Helper
 
         public static TseDevice GetTseByMountPoint(string mountPoint)
         {
-            return MointPoints[mountPoint];
+            return MountPoints[mountPoint];
         }
 
         public static void RemoveTseByMountPoint(string mountPoint)
         {
-            MointPoints.TryGetValue(mountPoint, out TseDevice tse);
+            MountPoints.TryGetValue(mountPoint, out TseDevice tse);
             if (tse == null) return;
             foreach (KeyValuePair<string, TseDevice> entry in Tses)
             {
@@ -39,7 +39,7 @@ namespace GardaRio.Helper
                     string snr = tse.SerialNumber;
                     tse.CleanUp();
                     Tses.Remove(snr);
-                    MointPoints.Remove(mountPoint);
+                    MountPoints.Remove(mountPoint);
                     return;
                 }
             }
@@ -48,7 +48,7 @@ namespace GardaRio.Helper
         private static string getMountPointByTse(TseDevice tse)
         {
             string mountPoint = null;
-            foreach (KeyValuePair<string, TseDevice> entry in MointPoints)
+            foreach (KeyValuePair<string, TseDevice> entry in MountPoints)
             {
                 if (tse == entry.Value)
                 {

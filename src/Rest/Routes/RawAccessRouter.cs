@@ -17,7 +17,7 @@ namespace GardaRio.Rest.Routes
     public class RawAccessRouter : BaseRouter
     {
         [RestRoute(HttpMethod = HttpMethod.POST, PathInfo = "/sendCommand")]
-        public IHttpContext SendCommad_Raw(IHttpContext context)
+        public IHttpContext SendCommand_Raw(IHttpContext context)
         {
             TseDevice tse = null;
             var serialNumber = context.Request.PathParameters["serialNumber"];
