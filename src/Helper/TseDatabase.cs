@@ -36,9 +36,8 @@ namespace GardaRio.Helper
             {
                 if (entry.Key == tse.SerialNumber)
                 {
-                    string snr = tse.SerialNumber;
                     tse.CleanUp();
-                    Tses.Remove(snr);
+                    Tses.Remove(tse.SerialNumber);
                     MountPoints.Remove(mountPoint);
                     return;
                 }
@@ -47,7 +46,6 @@ namespace GardaRio.Helper
 
         private static string getMountPointByTse(TseDevice tse)
         {
-            string mountPoint = null;
             foreach (KeyValuePair<string, TseDevice> entry in MountPoints)
             {
                 if (tse == entry.Value)
@@ -56,7 +54,7 @@ namespace GardaRio.Helper
                 }
             }
 
-            return mountPoint;
+            return null;
         }
 
         public static void PrintTseList()

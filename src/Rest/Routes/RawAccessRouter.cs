@@ -261,8 +261,7 @@ namespace GardaRio.Rest.Routes
                     return context;
                 }
 
-                var path = context.Request.PathParameters["sessionToken"];
-                var sessionToken = Convert.ToUInt32(path);
+                var sessionToken = Convert.ToUInt32(context.Request.PathParameters["sessionToken"]);
                 if (!tse.getSessionActive() || sessionToken != tse.getCurrentLockToken())
                 {
                     Program.WriteLine(" Session not found: " + sessionToken);

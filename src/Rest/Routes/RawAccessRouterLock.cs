@@ -30,7 +30,6 @@ namespace GardaRio.Rest.Routes
                 {
                     Program.WriteLine(" apiToken wrong");
                     SetContextNotAuthorized(context);
-                    tse = null;
                     return context;
                 }
 
