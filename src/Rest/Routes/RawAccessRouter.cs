@@ -156,8 +156,7 @@ namespace GardaRio.Rest.Routes
                     if (retVal != 0)
                     {
                         Program.Write("\nerror " + retVal + "\n");
-                        context.Response.StatusCode = Grapevine.Shared.HttpStatusCode.InternalServerError;
-                        context.Response.SendResponse("{ \"error\" : " + retVal + " }");
+                        SetContextErrorCode(context, retVal);
                         return context;
                     }
 
@@ -215,8 +214,7 @@ namespace GardaRio.Rest.Routes
                     if (retVal != 0)
                     {
                         Program.Write("\nerror " + retVal + "\n");
-                        context.Response.StatusCode = Grapevine.Shared.HttpStatusCode.InternalServerError;
-                        context.Response.SendResponse("{ \"error\" : " + retVal + " }");
+                        SetContextErrorCode(context, retVal);
                         return context;
                     }
 
